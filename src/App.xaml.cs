@@ -256,6 +256,16 @@ namespace MelneVia
             basewindow.Focus();
         }
 
+        private void NotifyIcon_TrayLeftMouseUp(object sender, RoutedEventArgs e)
+        {
+            BringToFrontOrNotifyFromTray();
+        }
+
+        private void NotifyIconExit_Click(object sender, RoutedEventArgs e)
+        {
+            _ = SafeFireAndForget(ShutdownApplicationAsync(), "Failed to shut down from tray");
+        }
+
         private void HandleDuplicateLaunchAndExit()
         {
             try

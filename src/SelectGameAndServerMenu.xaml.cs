@@ -515,8 +515,8 @@ namespace MelneVia
                                         BuildGameImageUri(apiGame.Icon),
                                         FallbackImageUri,
                                         MelneVia.Page.LoginWindow.Token)
-                                }))
-                            .ToList())
+                                })
+                            .ToList()))
                         {
                             Games.Add(game);
                         }
