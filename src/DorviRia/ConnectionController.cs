@@ -30,9 +30,10 @@ namespace MelneVia.DorviRia
 
         /// <summary>
         /// Each attempt starts the transport, waits up to verifyTimeoutMs for it to be ready, then
-        /// needs it still verified at stableChecks checks retryDelayMs apart. A failed attempt is
-        /// disconnected, and the next one starts retryDelayMs later. Cancellation throws
-        /// OperationCanceledException.
+        /// needs it still verified at stableChecks checks retryDelayMs apart. A start that fails
+        /// returns false at once, since Protocol.Wiresock has already retried, repaired and told
+        /// the user. A start that came up but was not verified is disconnected, and the next
+        /// attempt starts retryDelayMs later. Cancellation throws OperationCanceledException.
         /// </summary>
         public async Task<bool> StartVerifiedAsync(
             CancellationToken cancellationToken,
@@ -46,9 +47,12 @@ namespace MelneVia.DorviRia
                 // Protocol.Wiresock reports cancellation as false, so it is checked here again.
                 bool started = await Protocol.Wiresock(cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
+                if (!started)
+                {
+                    return false;
+                }
 
-                if (started
-                    && await WiresockSdkSession.WaitForTransportReadyAsync(TimeSpan.FromMilliseconds(verifyTimeoutMs), cancellationToken)
+                if (await WiresockSdkSession.WaitForTransportReadyAsync(TimeSpan.FromMilliseconds(verifyTimeoutMs), cancellationToken)
                     && await IsStableAsync(stableChecks, retryDelayMs, cancellationToken))
                 {
                     return true;

@@ -25,7 +25,7 @@ namespace MelneVia.DorviRia
         {
             lock (SyncRoot)
             {
-                return new ConnectionSessionSnapshot(state, mode, isReconnecting, isTransportRunning);
+                return new ConnectionSessionSnapshot(state, mode, isTransportRunning);
             }
         }
 
@@ -44,8 +44,8 @@ namespace MelneVia.DorviRia
         public static void ResetToNormalDisconnected() => SetState(ConnectionState.Disconnected, ConnectionMode.Normal);
 
         /// <summary>
-        /// Refuses while another reconnect, a connect or a disconnect is under way. On success the
-        /// session counts as busy until EndReconnect.
+        /// Refuses while another reconnect, a connect or a disconnect is under way. On success
+        /// further reconnects are refused until EndReconnect.
         /// </summary>
         public static bool TryBeginReconnect(ConnectionMode connectionMode)
         {
@@ -89,16 +89,16 @@ namespace MelneVia.DorviRia
     }
 
     /// <summary>
-    /// The session as it stood at one moment. Busy covers connecting, disconnecting and a
-    /// reconnect in progress.
+    /// The session as it stood at one moment. Busy covers connecting and disconnecting; a
+    /// reconnect in progress is busy only while it is in one of those states.
     /// </summary>
     internal readonly struct ConnectionSessionSnapshot
     {
-        public ConnectionSessionSnapshot(ConnectionState state, ConnectionMode mode, bool isReconnecting, bool isTransportRunning)
+        public ConnectionSessionSnapshot(ConnectionState state, ConnectionMode mode, bool isTransportRunning)
         {
             State = state;
             IsConsoleMode = mode == ConnectionMode.Console;
-            IsBusy = isReconnecting || state == ConnectionState.Connecting || state == ConnectionState.Disconnecting;
+            IsBusy = state == ConnectionState.Connecting || state == ConnectionState.Disconnecting;
             IsTransportRunning = isTransportRunning;
         }
 

@@ -18,12 +18,19 @@ namespace MelneVia.Tests
         [Fact]
         public void ReconnectIsRefusedWhileAnotherActionRunsAndAllowedAfterEndReconnect()
         {
-            Assert.True(ConnectionSession.TryBeginReconnect(ConnectionMode.Normal));
-            Assert.True(ConnectionSession.Snapshot().IsBusy);
-            Assert.False(ConnectionSession.TryBeginReconnect(ConnectionMode.Normal));
+            Assert.True(ConnectionSession.TryBeginReconnect(ConnectionMode.Console));
+            Assert.False(ConnectionSession.TryBeginReconnect(ConnectionMode.Console));
+
+            // A failed reconnect is disconnected before EndReconnect, and the console menu reads
+            // that state as idle, not as still connecting.
+            ConnectionSession.SetDisconnected(ConnectionMode.Console);
+            var failed = ConnectionSession.Snapshot();
+            Assert.False(failed.IsBusy);
+            Assert.True(failed.IsConsoleMode);
 
             ConnectionSession.EndReconnect();
-            Assert.False(ConnectionSession.Snapshot().IsBusy);
+            Assert.True(ConnectionSession.TryBeginReconnect(ConnectionMode.Normal));
+            ConnectionSession.EndReconnect();
 
             ConnectionSession.SetConnecting(ConnectionMode.Normal);
             Assert.False(ConnectionSession.TryBeginReconnect(ConnectionMode.Normal));
