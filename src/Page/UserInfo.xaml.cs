@@ -151,6 +151,7 @@ namespace MelneVia.Page
         {
             Versionlbl.Content = "4.2";
             UpdateKillSwitchAvailability();
+            UpdateStatusToggleLayout();
         }
 
         void LoadKillSwitchSetting()
