@@ -207,7 +207,13 @@ namespace MelneVia.DorviRia
                 var resolvedIp = await ResolveWithFallbackDnsAsync(originalUri.Host, cancellationToken).ConfigureAwait(false);
                 if (resolvedIp != null)
                 {
-                    return await SendWithResolvedEndpointAsync(request, originalUri, resolvedIp, cancellationToken).ConfigureAwait(false);
+                    // HttpWebRequest's async calls ignore its Timeout, so the client's timeout is
+                    // applied through the token that aborts the request.
+                    using (var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                    {
+                        timeoutSource.CancelAfter(client.Timeout);
+                        return await SendWithResolvedEndpointAsync(request, originalUri, resolvedIp, timeoutSource.Token).ConfigureAwait(false);
+                    }
                 }
 
                 // Being an HttpRequestException, this counts as transient, so SendAsync retries it

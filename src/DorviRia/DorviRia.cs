@@ -253,7 +253,11 @@ namespace MelneVia.DorviRia
                 using (var request = new HttpRequestMessage(method, url) { Content = content })
                 {
                     ApplyHeaders(request, headers);
-                    return await AppDnsFallback.SendAsync(SharedClient, request, effectiveToken).ConfigureAwait(false);
+                    HttpResponseMessage response = await AppDnsFallback.SendAsync(SharedClient, request, effectiveToken).ConfigureAwait(false);
+                    // The caller's content is detached so disposing the request leaves it usable
+                    // for the resend after a token renewal.
+                    request.Content = null;
+                    return response;
                 }
             }
             finally
@@ -346,8 +350,8 @@ namespace MelneVia.DorviRia
                 return false;
             }
 
-            App.LogWarning("Accepted " + TrustedApiHost + " certificate despite a certificate validity-date error; system clock may be incorrect");
-            return true;
+            App.LogWarning("Rejected " + TrustedApiHost + " certificate with a certificate validity-date error; system clock may be incorrect");
+            return false;
         }
     }
 }

@@ -549,10 +549,10 @@ namespace MelneVia.DorviRia
                 lock (SyncRoot)
                 {
                     ResetTransportVerificationStateLocked();
+                    cancellationToken.ThrowIfCancellationRequested();
                     // Set before the handle exists, so ActiveEndpoint already reports the target
                     // while start is in progress.
                     _activeEndpoint = config.Endpoint;
-                    cancellationToken.ThrowIfCancellationRequested();
 
                     try
                     {
@@ -568,6 +568,7 @@ namespace MelneVia.DorviRia
                         if (_handle == IntPtr.Zero)
                         {
                             App.LogError("WireSock SDK failed to create wgb handle. lastError=" + Marshal.GetLastWin32Error());
+                            Stop(false);
                             return false;
                         }
 
@@ -1023,8 +1024,7 @@ namespace MelneVia.DorviRia
         }
 
         /// <summary>
-        /// Only Jc to H4 are checked, so a config that sets only Id, Ip or Ib is still sent an
-        /// empty Amnezia block.
+        /// Any one of the Amnezia values, Jc to H4 with Id, Ip and Ib, fills the Amnezia block.
         /// </summary>
         private static bool HasAmneziaSettings(WireSockTunnelConfig config)
         {
@@ -1037,6 +1037,9 @@ namespace MelneVia.DorviRia
                    !string.IsNullOrWhiteSpace(config.AmneziaJmin) ||
                    !string.IsNullOrWhiteSpace(config.AmneziaJmax) ||
                    !string.IsNullOrWhiteSpace(config.AmneziaJd) ||
+                   !string.IsNullOrWhiteSpace(config.AmneziaId) ||
+                   !string.IsNullOrWhiteSpace(config.AmneziaIp) ||
+                   !string.IsNullOrWhiteSpace(config.AmneziaIb) ||
                    !string.IsNullOrWhiteSpace(config.AmneziaS1) ||
                    !string.IsNullOrWhiteSpace(config.AmneziaS2) ||
                    !string.IsNullOrWhiteSpace(config.AmneziaS3) ||
