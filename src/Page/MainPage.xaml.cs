@@ -1708,9 +1708,9 @@ namespace MelneVia.Page {
         // متد جدید برای جایگزینی مقادیر رشته‌ای 
         private void ReplaceToken(JToken token, string targetValue, string replacement)
         {
-            // Object properties are copied with ToList before recursing, because Replace changes
-            // the tree that is being walked. Only string values that match exactly are replaced;
-            // property names are never touched.
+            // Object properties and array items are copied with ToList before recursing, because
+            // Replace changes the tree that is being walked. Only string values that match
+            // exactly are replaced; property names are never touched.
             if (token.Type == JTokenType.Object)
             {
                 foreach (var prop in token.Children<JProperty>().ToList())
@@ -1720,7 +1720,7 @@ namespace MelneVia.Page {
             }
             else if (token.Type == JTokenType.Array)
             {
-                foreach (var item in token.Children())
+                foreach (var item in token.Children().ToList())
                 {
                     ReplaceToken(item, targetValue, replacement);
                 }
