@@ -540,8 +540,9 @@ namespace MelneVia
         }
 
         /// <summary>
-        /// Up to two attempts, 600 ms apart. A null result also leads to the second attempt. An
-        /// exception from either attempt is rethrown when neither attempt returned a list.
+        /// Up to two attempts, 600 ms apart. A null result, which a 401 or 403 gives after
+        /// requesting logout, is returned without a second attempt. An exception from either
+        /// attempt is rethrown when neither attempt returned a list.
         /// </summary>
         private static async Task<List<ApiGame>> GetApiGamesWithRetryAsync()
         {
@@ -551,11 +552,7 @@ namespace MelneVia
             {
                 try
                 {
-                    var apiGames = await GetApiGamesAsync();
-                    if (apiGames != null)
-                    {
-                        return apiGames;
-                    }
+                    return await GetApiGamesAsync();
                 }
                 catch (Exception ex)
                 {
