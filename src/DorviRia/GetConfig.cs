@@ -21,7 +21,7 @@ namespace MelneVia.DorviRia
     {
         /// <summary>
         /// Holds the raw string values from the decrypted JSON. Nothing here is checked until
-        /// WiresockGet.
+        /// GetWiresockConfigAsync.
         /// </summary>
         private sealed class WireguardConfigData
         {
@@ -109,22 +109,22 @@ namespace MelneVia.DorviRia
             };
         }
 
-        private static Task<WireguardConfigData> WireguardGet()
+        private static Task<WireguardConfigData> GetWireguardConfigAsync()
         {
-            return WireguardGet(CancellationToken.None);
+            return GetWireguardConfigAsync(CancellationToken.None);
         }
 
-        private static async Task<WireguardConfigData> WireguardGet(CancellationToken cancellationToken)
+        private static async Task<WireguardConfigData> GetWireguardConfigAsync(CancellationToken cancellationToken)
         {
             bool isConsoleConfig;
             SelectGameAndServerMenu.SelectedServerInfo serverInfo = GetActiveConfigServerInfo(out isConsoleConfig);
-            return await WireguardGet(serverInfo, isConsoleConfig, cancellationToken).ConfigureAwait(false);
+            return await GetWireguardConfigAsync(serverInfo, isConsoleConfig, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
         /// Returns null for every failure. Only cancellation by the caller's token is rethrown.
         /// </summary>
-        private static async Task<WireguardConfigData> WireguardGet(
+        private static async Task<WireguardConfigData> GetWireguardConfigAsync(
             SelectGameAndServerMenu.SelectedServerInfo serverInfo,
             bool isConsoleConfig,
             CancellationToken cancellationToken)
@@ -318,12 +318,12 @@ namespace MelneVia.DorviRia
                 headers).ConfigureAwait(false);
         }
 
-        public static Task<WireSockTunnelConfig> WiresockGet()
+        public static Task<WireSockTunnelConfig> GetWiresockConfigAsync()
         {
-            return WiresockGet(CancellationToken.None);
+            return GetWiresockConfigAsync(CancellationToken.None);
         }
 
-        public static async Task<WireSockTunnelConfig> WiresockGet(CancellationToken cancellationToken)
+        public static async Task<WireSockTunnelConfig> GetWiresockConfigAsync(CancellationToken cancellationToken)
         {
             try
             {
@@ -331,7 +331,7 @@ namespace MelneVia.DorviRia
                 // The target is resolved once here and passed down, so the fetch and its log line
                 // name the same server.
                 SelectGameAndServerMenu.SelectedServerInfo configServer = GetActiveConfigServerInfo(out isConsoleMode);
-                WireguardConfigData configData = await WireguardGet(configServer, isConsoleMode, cancellationToken);
+                WireguardConfigData configData = await GetWireguardConfigAsync(configServer, isConsoleMode, cancellationToken);
                 if (configData == null)
                 {
                     return null;

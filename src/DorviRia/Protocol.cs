@@ -564,7 +564,7 @@ namespace MelneVia.DorviRia
                     await Task.Delay(TemporaryNetworkRetryDelay, cancellationToken).ConfigureAwait(false);
                 }
 
-                tunnelConfig = await GetConfig.WiresockGet(cancellationToken).ConfigureAwait(false);
+                tunnelConfig = await GetConfig.GetWiresockConfigAsync(cancellationToken).ConfigureAwait(false);
 
                 if (tunnelConfig != null && tunnelConfig.IsValid())
                 {
