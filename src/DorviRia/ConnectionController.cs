@@ -31,7 +31,7 @@ namespace MelneVia.DorviRia
         /// <summary>
         /// Each attempt starts the transport, waits up to verifyTimeoutMs for it to be ready, then
         /// needs it still verified at stableChecks checks retryDelayMs apart. A start that fails
-        /// returns false at once, since Protocol.Wiresock has already retried, repaired and told
+        /// returns false at once, since Protocol.ConnectWiresockAsync has already retried, repaired and told
         /// the user. A start that came up but was not verified is disconnected, and the next
         /// attempt starts retryDelayMs later. Cancellation throws OperationCanceledException.
         /// </summary>
@@ -44,8 +44,8 @@ namespace MelneVia.DorviRia
         {
             for (int attempt = 1; attempt <= attempts; attempt++)
             {
-                // Protocol.Wiresock reports cancellation as false, so it is checked here again.
-                bool started = await Protocol.Wiresock(cancellationToken);
+                // Protocol.ConnectWiresockAsync reports cancellation as false, so it is checked here again.
+                bool started = await Protocol.ConnectWiresockAsync(cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
                 if (!started)
                 {

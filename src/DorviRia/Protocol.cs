@@ -121,7 +121,7 @@ namespace MelneVia.DorviRia
         /// repair. Returns true only after a start succeeded. Start failures, cancellation and
         /// exceptions all disconnect and leave IsWiresockRunning false.
         /// </summary>
-        public static async Task<bool> Wiresock(CancellationToken cancellationToken)
+        public static async Task<bool> ConnectWiresockAsync(CancellationToken cancellationToken)
         {
             try
             {
