@@ -237,7 +237,6 @@ namespace MelneVia.DorviRia
         {
             try
             {
-                const int timeoutMilliseconds = MtuProbeTimeoutMilliseconds;
                 byte[] buffer = new byte[payloadSize];
                 var options = new PingOptions
                 {
@@ -250,7 +249,7 @@ namespace MelneVia.DorviRia
                 // once, so one size costs at most 2 × 750 ms.
                 for (int attempt = 0; attempt < MtuProbeAttempts; attempt++)
                 {
-                    var reply = ping.Send(destinationAddress, timeoutMilliseconds, buffer, options);
+                    var reply = ping.Send(destinationAddress, MtuProbeTimeoutMilliseconds, buffer, options);
                     if (reply != null && reply.Status == IPStatus.Success)
                         return true;
 
