@@ -293,7 +293,7 @@ namespace MelneVia.DorviRia
                 .ThenByDescending(adapter => adapter.Speed)
                 .FirstOrDefault();
 
-            return selected == null ? (int?)null : GetIPv4Mtu(selected);
+            return selected == null ? null : GetIPv4Mtu(selected);
         }
 
         private static bool IsUsableRouteInterface(NetworkInterface adapter)

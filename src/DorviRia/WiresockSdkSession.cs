@@ -876,7 +876,7 @@ namespace MelneVia.DorviRia
             // strings; every other string is passed as ANSI.
             return new WgBoosterNative.WgbExtraEx
             {
-                Size = (UIntPtr)(ulong)Marshal.SizeOf(typeof(WgBoosterNative.WgbExtraEx)),
+                Size = (UIntPtr)Marshal.SizeOf(typeof(WgBoosterNative.WgbExtraEx)),
                 AllowedApps = nativeStrings.Unicode(config.AllowedApps),
                 IgnoredIps = nativeStrings.Ansi(config.DisallowedIps),
                 DisallowedApps = nativeStrings.Unicode(config.DisallowedApps)
