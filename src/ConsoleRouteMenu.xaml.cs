@@ -158,7 +158,7 @@ namespace MelneVia
         private Task serverDnsWarmupTask;
         private bool routeIsConnected;
         private bool routeIsConnecting;
-        private bool hotspotAutoDisconnectRequested;
+        private bool hotspotOffWarningLogged;
 
         public ConsoleRouteMenu()
         {
@@ -343,7 +343,7 @@ namespace MelneVia
 
             if (isEnabled)
             {
-                hotspotAutoDisconnectRequested = false;
+                hotspotOffWarningLogged = false;
             }
 
             // Connect stays disabled while a connection is in progress.
@@ -368,9 +368,9 @@ namespace MelneVia
 
             // Logged once per hotspot-off period; the flag is cleared when the hotspot comes back.
             // No disconnect is requested here.
-            if (!isEnabled && ConnectionSession.IsConsoleMode && !hotspotAutoDisconnectRequested)
+            if (!isEnabled && ConnectionSession.IsConsoleMode && !hotspotOffWarningLogged)
             {
-                hotspotAutoDisconnectRequested = true;
+                hotspotOffWarningLogged = true;
                 App.LogWarning("Console route hotspot turned off while connected. Automatic disconnect is disabled.");
             }
         }
