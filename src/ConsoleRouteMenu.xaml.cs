@@ -456,7 +456,7 @@ namespace MelneVia
                 }
                 else
                 {
-                    var seenAddresses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    var seenServerKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     var servers = new List<ConsoleServer>();
 
                     foreach (var app in consoleApps)
@@ -479,7 +479,7 @@ namespace MelneVia
                             string serverKey = string.IsNullOrWhiteSpace(serverAddress)
                                 ? serverName
                                 : serverName + "|" + serverAddress;
-                            if (!seenAddresses.Add(serverKey))
+                            if (!seenServerKeys.Add(serverKey))
                             {
                                 continue;
                             }
