@@ -434,7 +434,7 @@ namespace MelneVia
             }
 
             var value = icon.Trim();
-            if (Uri.TryCreate(value, UriKind.Absolute, out var absoluteUri))
+            if (Uri.TryCreate(value, UriKind.Absolute, out _))
             {
                 return value;
             }
