@@ -100,12 +100,12 @@ namespace MelneVia.Page {
             // survived a window change is shown as connected.
             if (Protocol.IsWiresockConnectionVerified())
             {
-                Connectedl();
+                ShowConnectedState();
                 App.LogInfo("Connection is active on startup");
             }
             else
             {
-                Disconnectedl();
+                ShowDisconnectedState();
                 App.LogInfo("No active connection on startup");
             }
         }
@@ -179,7 +179,7 @@ namespace MelneVia.Page {
 
         public static event Action Reconnectpage;
 
-        public void Connectedl()
+        public void ShowConnectedState()
         {
             // The session state is set before the stats mode, and the stats mode before the timer
             // starts, because StartConnectionStatsTimer returns early unless isConnectedUiState is
@@ -228,7 +228,7 @@ namespace MelneVia.Page {
             RefreshDiscordPresence("Connected to ");
         }
 
-        private void Disconnectedl()
+        private void ShowDisconnectedState()
         {
             ConnectionSession.SetDisconnected(ResolveConnectionMode());
             // Switching the stats mode off bumps the generation first, so the reset below cannot
@@ -271,7 +271,7 @@ namespace MelneVia.Page {
             RefreshDiscordPresence("In Dashboard");
         }
 
-        public void Connectingl()
+        public void ShowConnectingState()
         {
             ConnectionSession.SetConnecting(ResolveConnectionMode()); // در حال اتصال
             SetConnectionStatsUiMode(false);
@@ -321,7 +321,7 @@ namespace MelneVia.Page {
             RefreshDiscordPresence("Connecting to ");
         }
 
-        public void Disconnectingl()
+        public void ShowDisconnectingState()
         {
             ConnectionSession.SetDisconnecting(ResolveConnectionMode());
             SetConnectionStatsUiMode(false);
@@ -764,7 +764,7 @@ namespace MelneVia.Page {
                 // If it throws, the UI keeps its previous state.
                 Protocol.IsWiresockRunning = false;
                 // تغییر وضعیت به قطع شده
-                Disconnectedl();
+                ShowDisconnectedState();
                 App.LogInfo("Connection successfully disconnected");
             }
             catch (Exception ex)
@@ -1068,7 +1068,7 @@ namespace MelneVia.Page {
                 // method goes straight to resetting the UI.
                 if (IsProcessActuallyRunning() || currentSession.IsBusy || currentSession.IsTransportRunning)
                 {
-                    Disconnectingl();
+                    ShowDisconnectingState();
                     await StopAllConnections();
                 }
 
@@ -1079,8 +1079,8 @@ namespace MelneVia.Page {
 
                 UpdateUI();
                 UpdateMainSelectionButtonVisibility();
-                Disconnectedl();
-                // The caller's status text is written after Disconnectedl, which would otherwise
+                ShowDisconnectedState();
+                // The caller's status text is written after ShowDisconnectedState, which would otherwise
                 // leave its own "off" text.
                 SetConnectionStatusText(statusText);
                 RefreshConsoleRouteMenuState();
@@ -2026,11 +2026,11 @@ namespace MelneVia.Page {
                 SetMainControlsEnabled(false);
                 try
                 {
-                    Disconnectingl();
+                    ShowDisconnectingState();
                     cancellationTokenSource?.Cancel();
                     await StopAllConnections();
                     DisableConsoleRouteAndRefreshMainSelectionUi();
-                    Disconnectedl();
+                    ShowDisconnectedState();
                 }
                 finally
                 {
@@ -2052,10 +2052,10 @@ namespace MelneVia.Page {
             {
                 try
                 {
-                    Disconnectingl();
+                    ShowDisconnectingState();
                     await StopAllConnections();
                     DisableConsoleRouteAndRefreshMainSelectionUi();
-                    Disconnectedl();
+                    ShowDisconnectedState();
                     ConnectionNotificationService.Disconnected();
                 }
                 finally
@@ -2069,11 +2069,11 @@ namespace MelneVia.Page {
             var serverInfo = GetActiveConnectionServerInfo();
             if (!HasCompleteServerSelection(serverInfo))
             {
-                // Disconnectingl then Disconnectedl run the full UI reset. The prompt is set
-                // afterwards because Disconnectedl writes the "off" text.
-                Disconnectingl();
+                // ShowDisconnectingState then ShowDisconnectedState run the full UI reset. The prompt is set
+                // afterwards because ShowDisconnectedState writes the "off" text.
+                ShowDisconnectingState();
                 App.LogWarning("Connection failed - no server selected");
-                Disconnectedl();
+                ShowDisconnectedState();
                 SetConnectionStatusText(NoServerSelectionStatusText);
                 SetMainControlsEnabled(true);
                 return;
@@ -2082,7 +2082,7 @@ namespace MelneVia.Page {
             // Each attempt gets a new token source, stored in a field so that a press during
             // connecting, or a console route stop, can cancel it.
             cancellationTokenSource = new CancellationTokenSource();
-            Connectingl();
+            ShowConnectingState();
             try
             {
                 PrepareActiveConfigTargetForConnection(serverInfo);
@@ -2094,10 +2094,10 @@ namespace MelneVia.Page {
                     700,
                     3))
                 {
-                    Disconnectingl();
+                    ShowDisconnectingState();
                     App.LogError("Connection failed - connection attempt or transport verification unsuccessful", null);
                     await StopAllConnections();
-                    Disconnectedl();
+                    ShowDisconnectedState();
                         
                     return;
                 }	
@@ -2107,27 +2107,27 @@ namespace MelneVia.Page {
                 if (cancellationTokenSource.IsCancellationRequested)
                 {
                     await StopAllConnections();
-                    Disconnectedl();
+                    ShowDisconnectedState();
                     return;
                 }
-                Connectedl();
+                ShowConnectedState();
                 ConnectionNotificationService.Connected();
                 App.LogInfo("Connection established successfully");
             }
             catch (OperationCanceledException)
             {
                 App.LogWarning("Connection attempt canceled");
-                Disconnectingl();
+                ShowDisconnectingState();
                 await StopAllConnections();
-                Disconnectedl();
+                ShowDisconnectedState();
                 return;
             }
             catch (Exception ex)
             {
                 App.LogError("Connection error: " + ex.Message, null);
-                Disconnectingl();
+                ShowDisconnectingState();
                 await StopAllConnections();
-                Disconnectedl();
+                ShowDisconnectedState();
                 return;
             }
             finally
@@ -2162,9 +2162,9 @@ namespace MelneVia.Page {
                 // clean connection.
                 if (IsProcessActuallyRunning())
                 {
-                    Disconnectingl();
+                    ShowDisconnectingState();
                     await StopAllConnections();
-                    Disconnectedl();
+                    ShowDisconnectedState();
                 }
 
                 // An already cancelled source is dropped, so the new attempt does not start with a
@@ -2186,7 +2186,7 @@ namespace MelneVia.Page {
                 // the field is replaced by a later press.
                 var reconnectCts = new CancellationTokenSource();
                 cancellationTokenSource = reconnectCts;
-                Connectingl();
+                ShowConnectingState();
                 try
                 {
                     PrepareActiveConfigTargetForConnection(serverInfo);
@@ -2203,31 +2203,31 @@ namespace MelneVia.Page {
                     if (reconnectCts.IsCancellationRequested)
                     {
                         await StopAllConnections();
-                        Disconnectedl();
+                        ShowDisconnectedState();
                         return;
                     }
 
                     if (!status)
                     {
                         await StopAllConnections();
-                        Disconnectedl();
+                        ShowDisconnectedState();
                     }
                     else
                     {
-                        Connectedl();
+                        ShowConnectedState();
                         ConnectionNotificationService.Reconnected();
                     }
                 }
                 catch (OperationCanceledException)
                 {
                     await StopAllConnections();
-                    Disconnectedl();
+                    ShowDisconnectedState();
                 }
                 catch (Exception ex)
                 {
                     App.LogError("Reconnect failed", ex);
                     await StopAllConnections();
-                    Disconnectedl();
+                    ShowDisconnectedState();
                 }
             }
             finally
