@@ -579,13 +579,13 @@ namespace MelneVia
             using (var response = await DorviRiaApiClient.GetWithSavedTokenRenewAsync(Config.ApiBaseUrl + "/api/tunnel/apps/", TimeSpan.FromSeconds(20)))
             {
                 // An unauthorized or forbidden reply requests logout and yields null instead of
-                // throwing. isClicked is set only for the duration of that call.
+                // throwing. isLogoutConfirmationPending is set only for the duration of that call.
                 if (response.StatusCode == HttpStatusCode.Unauthorized ||
                     response.StatusCode == HttpStatusCode.Forbidden)
                 {
-                    MainPage.isClicked = true;
+                    MainPage.isLogoutConfirmationPending = true;
                     MainPage.RequestLogout?.Invoke();
-                    MainPage.isClicked = false;
+                    MainPage.isLogoutConfirmationPending = false;
                     return null;
                 }
 

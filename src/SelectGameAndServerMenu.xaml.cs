@@ -473,14 +473,14 @@ namespace MelneVia
                     $"{Config.ApiBaseUrl}/api/tunnel/apps/",
                     TimeSpan.FromSeconds(20)))
                 {
-                    // On 401 or 403 a logout is requested. MainPage.isClicked is held true only
+                    // On 401 or 403 a logout is requested. MainPage.isLogoutConfirmationPending is held true only
                     // while that handler runs.
                     if (response.StatusCode == HttpStatusCode.Unauthorized ||
                         response.StatusCode == HttpStatusCode.Forbidden)
                     {
-                        MainPage.isClicked = true;
+                        MainPage.isLogoutConfirmationPending = true;
                         MainPage.RequestLogout?.Invoke();
-                        MainPage.isClicked = false;
+                        MainPage.isLogoutConfirmationPending = false;
                         return;
                     }
 

@@ -153,13 +153,13 @@ namespace MelneVia.DorviRia
                         {
 
                             // 401 and 403 mean the saved session is no longer accepted. Logout is
-                            // requested with MainPage.isClicked raised only for the duration of
+                            // requested with MainPage.isLogoutConfirmationPending raised only for the duration of
                             // the callback, and no config is returned.
                             if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden)
                             {
-                                MainPage.isClicked = true;
+                                MainPage.isLogoutConfirmationPending = true;
                                 MainPage.RequestLogout?.Invoke();
-                                MainPage.isClicked = false;
+                                MainPage.isLogoutConfirmationPending = false;
 
                                 return null;
                             }
@@ -226,9 +226,9 @@ namespace MelneVia.DorviRia
                             {
                                 if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden)
                                 {
-                                    MainPage.isClicked = true;
+                                    MainPage.isLogoutConfirmationPending = true;
                                     MainPage.RequestLogout?.Invoke();
-                                    MainPage.isClicked = false;
+                                    MainPage.isLogoutConfirmationPending = false;
 
                                     return null;
                                 }

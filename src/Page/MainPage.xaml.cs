@@ -489,7 +489,7 @@ namespace MelneVia.Page {
             var fadeInLoginForm = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0));
             ((UserInfo)sender).BeginAnimation(OpacityProperty, fadeInLoginForm);
         }
-        public static bool isClicked = false;
+        public static bool isLogoutConfirmationPending = false;
         public static bool LogoutProcessActive { get; set; }
 
         public void Logout(object sender, MouseButtonEventArgs e)
@@ -508,7 +508,7 @@ namespace MelneVia.Page {
             // Logout needs two clicks: the first shows the confirmation popup for 5 seconds, and a
             // second click in that window signs out. A call from HandleRequestLogout counts as a
             // click.
-            if (isClicked)
+            if (isLogoutConfirmationPending)
             {
                 this.IsEnabled = false;
                 LogoutProcessActive = true;
@@ -578,13 +578,13 @@ namespace MelneVia.Page {
                     if (!movingToLoginWindow)
                     {
                         LogoutProcessActive = false;
-                        isClicked = false;
+                        isLogoutConfirmationPending = false;
                     }
                 }
             }
             else
             {
-                isClicked = true;
+                isLogoutConfirmationPending = true;
                 logoutpopup.Visibility = Visibility.Visible;
                 logoutpopup2.Visibility = Visibility.Visible;
                 // After 5 seconds without a second click, the confirmation expires and the next
@@ -592,7 +592,7 @@ namespace MelneVia.Page {
                 await Task.Delay(TimeSpan.FromSeconds(5));
                 logoutpopup.Visibility = Visibility.Collapsed;
                 logoutpopup2.Visibility = Visibility.Collapsed;
-                isClicked = false;
+                isLogoutConfirmationPending = false;
             }
         }
         private void LoginWindow_Loaded(object sender, RoutedEventArgs e)
