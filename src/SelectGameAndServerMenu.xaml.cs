@@ -128,7 +128,7 @@ namespace MelneVia
                 return;
             }
 
-            MainPage.Reconnectpage += Reconnectpage;
+            MainPage.PowerButtonPressed += Reconnectpage;
             isReconnectPageSubscribed = true;
         }
 
@@ -139,7 +139,7 @@ namespace MelneVia
                 return;
             }
 
-            MainPage.Reconnectpage -= Reconnectpage;
+            MainPage.PowerButtonPressed -= Reconnectpage;
             isReconnectPageSubscribed = false;
         }
 

@@ -177,7 +177,7 @@ namespace MelneVia.Page {
         }
         
 
-        public static event Action Reconnectpage;
+        public static event Action PowerButtonPressed;
 
         public void ShowConnectedState()
         {
@@ -2010,9 +2010,9 @@ namespace MelneVia.Page {
 
         private async Task PowerButtonMouseUpAsync(object sender, MouseButtonEventArgs e)
         {
-            // Reconnectpage is raised on every press, before any state check, so its subscribers
+            // PowerButtonPressed is raised on every press, before any state check, so its subscribers
             // see even presses that are ignored.
-            Reconnectpage?.Invoke();
+            PowerButtonPressed?.Invoke();
             
             // A press during disconnecting is ignored. A press during connecting cancels the
             // attempt, tears it down and clears the console route.
