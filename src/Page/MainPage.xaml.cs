@@ -468,26 +468,26 @@ namespace MelneVia.Page {
             backformain = true;
 
             this.IsEnabled = false;
-            var userinf = new UserInfo();
-            userinf.Left = this.Left + 444;
-            userinf.Top = this.Top;
-            userinf.Loaded += UserInfo_Loaded;
-            userinf.Show();
+            var userInfo = new UserInfo();
+            userInfo.Left = this.Left + 444;
+            userInfo.Top = this.Top;
+            userInfo.Loaded += UserInfo_Loaded;
+            userInfo.Show();
             // The zero-length fade completes at once, so this window closes right after UserInfo
             // is shown, 444 pixels to the right.
-            var fadeOutLoginForm = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0));
-            fadeOutLoginForm.Completed += (s, _) =>
+            var fadeOutMainPage = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0));
+            fadeOutMainPage.Completed += (s, _) =>
             {
                 this.Close();
                 this.IsEnabled = true;
             };
-            this.BeginAnimation(OpacityProperty, fadeOutLoginForm);
+            this.BeginAnimation(OpacityProperty, fadeOutMainPage);
         }
 
         private void UserInfo_Loaded(object sender, RoutedEventArgs e)
         {
-            var fadeInLoginForm = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0));
-            ((UserInfo)sender).BeginAnimation(OpacityProperty, fadeInLoginForm);
+            var fadeInUserInfo = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0));
+            ((UserInfo)sender).BeginAnimation(OpacityProperty, fadeInUserInfo);
         }
         public static bool isLogoutConfirmationPending = false;
         public static bool LogoutProcessActive { get; set; }
@@ -536,25 +536,25 @@ namespace MelneVia.Page {
                             // The saved token is deleted only after a successful signout; on
                             // failure the user stays signed in on this page.
                             LoginWindow.DeleteSecureData("Token");
-                            var userinf = new LoginWindow();
-                            userinf.Left = this.Left + 444;
-                            userinf.Top = this.Top;
+                            var loginWindow = new LoginWindow();
+                            loginWindow.Left = this.Left + 444;
+                            loginWindow.Top = this.Top;
 
                             // The login window becomes the application's main window before this
                             // one closes.
-                            Application.Current.MainWindow = userinf;
+                            Application.Current.MainWindow = loginWindow;
 
-                            userinf.Loaded += LoginWindow_Loaded;
+                            loginWindow.Loaded += LoginWindow_Loaded;
                             movingToLoginWindow = true;
-                            userinf.Show();
-                            var fadeOutLoginForm = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0));
-                            fadeOutLoginForm.Completed += (s, _) =>
+                            loginWindow.Show();
+                            var fadeOutMainPage = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0));
+                            fadeOutMainPage.Completed += (s, _) =>
                             {
                                 this.Close();
 
                             };
 
-                            this.BeginAnimation(OpacityProperty, fadeOutLoginForm);
+                            this.BeginAnimation(OpacityProperty, fadeOutMainPage);
                         }
                         else
                         {
