@@ -1174,7 +1174,7 @@ namespace MelneVia.Page {
         {
             // Ticks while disconnected or unverified do nothing; the timer is stopped only by the
             // disconnect and visibility paths.
-            if (!UpdateConnectionHealthState())
+            if (!IsConnectedAndVerified())
             {
                 return;
             }
@@ -1187,7 +1187,7 @@ namespace MelneVia.Page {
             await RefreshConnectionStatsAsync();
         }
 
-        private bool UpdateConnectionHealthState()
+        private bool IsConnectedAndVerified()
         {
             if (!isConnectedUiState)
             {
