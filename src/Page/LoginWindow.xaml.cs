@@ -165,7 +165,7 @@ namespace MelneVia.Page
         /// this window closes. The fade has zero duration, so Completed fires almost at once and
         /// closes the login window.
         /// </summary>
-        private void Move_MainPage()
+        private void MoveToMainPage()
         {
             // Create a new window for MainPage
             var mainPage = new MainPage
@@ -422,9 +422,9 @@ namespace MelneVia.Page
                     if (response.IsSuccessStatusCode)
                     {
                         Token = token;
-                        await Logined();
+                        await ShowLoginSuccessAsync();
                         movedToMainPage = true;
-                        Move_MainPage();
+                        MoveToMainPage();
                         return;
                     }
 
@@ -437,9 +437,9 @@ namespace MelneVia.Page
                             $"Saved token authorization was rejected with status code: {response.StatusCode}. Trying token renew.");
                         if (await RenewSavedTokenAsync())
                         {
-                            await Logined();
+                            await ShowLoginSuccessAsync();
                             movedToMainPage = true;
-                            Move_MainPage();
+                            MoveToMainPage();
                             return;
                         }
 
@@ -630,7 +630,7 @@ namespace MelneVia.Page
 
             try
             {
-                Loginloada();
+                ShowLoadingControl();
                 await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render);
                 var ison = await Task.Run(() => MainPage.GetHardwareSerial());
 
@@ -669,8 +669,8 @@ namespace MelneVia.Page
                                 Task.Run(() => SafeSaveSecureData("Token", Token)),
                                 Task.Run(() => SafeSaveSecureData("Username", Username)),
                                 Task.Run(() => SafeSaveSecureData("Password", Password)));
-                            await Logined();
-                            Move_MainPage();
+                            await ShowLoginSuccessAsync();
+                            MoveToMainPage();
                         }
                         else
                         {
@@ -1129,14 +1129,14 @@ namespace MelneVia.Page
                 return;
             }
 
-            Loginload();
+            HideLoginButtonLabel();
             await LoginScreenAsync();
         }
 
-        private void Loginload() =>
+        private void HideLoginButtonLabel() =>
             Vorood.Visibility = Visibility.Collapsed;
 
-        private void Loginloada() =>
+        private void ShowLoadingControl() =>
             LoadingControl.Visibility = Visibility.Visible;
 
         /// <summary>
@@ -1144,7 +1144,7 @@ namespace MelneVia.Page
         /// this class assigns. The 300 ms wait lets the green animation show before the caller
         /// switches to the main page.
         /// </summary>
-        private async Task Logined()
+        private async Task ShowLoginSuccessAsync()
         {
             // Hide the loading control and show the success message
             LoadingControl.Visibility = Visibility.Collapsed;
