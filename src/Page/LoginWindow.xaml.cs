@@ -37,7 +37,7 @@ namespace MelneVia.Page
 
         // Added this for encryption and decryption state data
         private static readonly byte[] entropy = Encoding.UTF8.GetBytes("aR@nd0mStr1nGf0rEntropY!");
-        private static string _Token;
+        private static string _token;
 
         /// <summary>
         /// Only the token is read from the sign-in response; other fields in the JSON are ignored.
@@ -47,8 +47,8 @@ namespace MelneVia.Page
             public string Token { get; set; }
         }
 
-        private static string _updateV;
-        private static string _upgradeV;
+        private static string _updateVersion;
+        private static string _upgradeVersion;
         private static string _upgradeLink;
         private static string _updateLink;
         private static string _updateSha256;
@@ -306,8 +306,8 @@ namespace MelneVia.Page
 
         public static string Token
         {
-            get { return _Token; }
-            set { _Token = value; }
+            get { return _token; }
+            set { _token = value; }
         }
 
         private void LoginWindowMain_Loaded(object sender, RoutedEventArgs e)
@@ -1180,14 +1180,14 @@ namespace MelneVia.Page
 
         public static string UpdateV
         {
-            get { return _updateV; }
-            set { _updateV = value; }
+            get { return _updateVersion; }
+            set { _updateVersion = value; }
         }
 
         public static string UpgradeV
         {
-            get { return _upgradeV; }
-            set { _upgradeV = value; }
+            get { return _upgradeVersion; }
+            set { _upgradeVersion = value; }
         }
 
         public static string UpgradeLink
