@@ -321,11 +321,10 @@ namespace MelneVia.Page
             {
                 // The clip uses the size at load time with 24-pixel corners. A later resize keeps
                 // the old rectangle.
-                var clipGeometry = new RectangleGeometry
+                Clip = new RectangleGeometry
                 {
                     Rect = new Rect(0, 0, ActualWidth, ActualHeight), RadiusX = 24, RadiusY = 24
                 };
-                Clip = clipGeometry;
 
                 SetSavedCredentialsLoading(true);
                 // This yields at Render priority so the loading overlay is painted before the
@@ -625,16 +624,16 @@ namespace MelneVia.Page
             isProcessing = true;
             // Only the username is trimmed; the password is sent exactly as typed.
             Username = txtUsername.Text?.Trim();
-            var Password = txtPassword.Password;
+            var password = txtPassword.Password;
             BtnLogin.IsEnabled = false;
 
             try
             {
                 ShowLoadingControl();
                 await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render);
-                var ison = await Task.Run(() => MainPage.GetHardwareSerial());
+                var hardwareSerial = await Task.Run(() => MainPage.GetHardwareSerial());
 
-                var request = new { username = Username, password = Password, device = ison };
+                var request = new { username = Username, password = password, device = hardwareSerial };
 
                 using (var response = await DorviRiaApiClient.PostJsonAsync(
                     $"{Config.ApiBaseUrl}/api/auth/signin/",
@@ -668,7 +667,7 @@ namespace MelneVia.Page
                             await Task.WhenAll(
                                 Task.Run(() => SafeSaveSecureData("Token", Token)),
                                 Task.Run(() => SafeSaveSecureData("Username", Username)),
-                                Task.Run(() => SafeSaveSecureData("Password", Password)));
+                                Task.Run(() => SafeSaveSecureData("Password", password)));
                             await ShowLoginSuccessAsync();
                             MoveToMainPage();
                         }
