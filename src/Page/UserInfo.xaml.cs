@@ -99,18 +99,18 @@ namespace MelneVia.Page
 
             // A zero-length animation still raises Completed asynchronously, so this window closes
             // only after MainPage has been shown.
-            var fadeInAnimation = new DoubleAnimation
+            var fadeOutAnimation = new DoubleAnimation
             {
                 From = 1,
                 To = 0,
                 Duration = TimeSpan.FromSeconds(0)
             };
-            fadeInAnimation.Completed += (s, _) =>
+            fadeOutAnimation.Completed += (s, _) =>
             {
                 isPageOpen = false;
                 Close();
             };
-            this.BeginAnimation(UIElement.OpacityProperty, fadeInAnimation);
+            this.BeginAnimation(UIElement.OpacityProperty, fadeOutAnimation);
         }
 
         private void MainPage_Loaded(object sender, RoutedEventArgs e)
@@ -333,10 +333,10 @@ namespace MelneVia.Page
                 lbluser_active_count.Content = $"{userData.Active_plan.Used_sessions}";
                 // Remaining traffic is the limit minus usage, shown in megabytes, e.g. 5000 - 1200
                 // = 3800. A result of zero or less returns before the days label is set.
-                var trafic = userData.Active_plan.Plan_traffic_limit - userData.Active_plan.Used_traffic;
-                var dayactive = userData.Active_plan.Days_left;
+                var remainingTraffic = userData.Active_plan.Plan_traffic_limit - userData.Active_plan.Used_traffic;
+                var daysLeft = userData.Active_plan.Days_left;
 
-                if (trafic <= 0)
+                if (remainingTraffic <= 0)
                 {
                     lblactivetrafic.Content = "تموم شده";
                     return;
@@ -344,17 +344,17 @@ namespace MelneVia.Page
 
                 // A remaining amount of exactly 1000000 gets a fixed label instead of a megabyte
                 // count.
-                if (trafic == 1000000)
+                if (remainingTraffic == 1000000)
                 {
                     lblactivetrafic.Content = "نامحدود";
-                    lbldateactive.Content = $"{dayactive} روز";
+                    lbldateactive.Content = $"{daysLeft} روز";
                     return;
                 }
-                lbldateactive.Content = $"{dayactive} روز";
+                lbldateactive.Content = $"{daysLeft} روز";
                 // Right-to-left flow keeps the number before the unit text when read right to
                 // left.
                 lblactivetrafic.FlowDirection = FlowDirection.RightToLeft;
-                lblactivetrafic.Content = $"{trafic} مگابایت";
+                lblactivetrafic.Content = $"{remainingTraffic} مگابایت";
             }
             catch (Exception ex)
             {
@@ -376,8 +376,7 @@ namespace MelneVia.Page
                 {
                     var responseString = await response.Content.ReadAsStringAsync();
                     // A body holding just the JSON literal null also deserializes to null.
-                    var userData = JsonConvert.DeserializeObject<UserData>(responseString);
-                    return userData;
+                    return JsonConvert.DeserializeObject<UserData>(responseString);
                 }
                 else
                 {
