@@ -32,7 +32,7 @@ namespace MelneVia
         /// Guards against a second handler on the static event. Both the constructor and Loaded
         /// subscribe, and Unloaded removes it so the static event stops referencing this control.
         /// </summary>
-        private bool isReconnectPageSubscribed;
+        private bool isPowerButtonPressedSubscribed;
         private Task loadGamesTask;
         /// <summary>
         /// Set while code changes ItemsSource or SelectedItem, so programmatic selection does not
@@ -108,39 +108,39 @@ namespace MelneVia
             Unloaded += SelectGameAndServerMenu_Unloaded;
             // Also subscribed here so the control reacts before its first Loaded. The flag keeps
             // Loaded from adding a second handler.
-            SubscribeReconnectEvent();
+            SubscribePowerButtonPressed();
         }
         
         private void SelectGameAndServerMenu_Loaded(object sender, RoutedEventArgs e)
         {
-            SubscribeReconnectEvent();
+            SubscribePowerButtonPressed();
         }
 
         private void SelectGameAndServerMenu_Unloaded(object sender, RoutedEventArgs e)
         {
-            UnsubscribeReconnectEvent();
+            UnsubscribePowerButtonPressed();
         }
 
-        private void SubscribeReconnectEvent()
+        private void SubscribePowerButtonPressed()
         {
-            if (isReconnectPageSubscribed)
+            if (isPowerButtonPressedSubscribed)
             {
                 return;
             }
 
-            MainPage.PowerButtonPressed += Reconnectpage;
-            isReconnectPageSubscribed = true;
+            MainPage.PowerButtonPressed += MainPage_PowerButtonPressed;
+            isPowerButtonPressedSubscribed = true;
         }
 
-        private void UnsubscribeReconnectEvent()
+        private void UnsubscribePowerButtonPressed()
         {
-            if (!isReconnectPageSubscribed)
+            if (!isPowerButtonPressedSubscribed)
             {
                 return;
             }
 
-            MainPage.PowerButtonPressed -= Reconnectpage;
-            isReconnectPageSubscribed = false;
+            MainPage.PowerButtonPressed -= MainPage_PowerButtonPressed;
+            isPowerButtonPressedSubscribed = false;
         }
 
         /// <summary>
@@ -982,7 +982,7 @@ namespace MelneVia
             }
         }
 
-        private void Reconnectpage()
+        private void MainPage_PowerButtonPressed()
         {
             BeginSlideOutAndCloseMenu();
         }
