@@ -102,7 +102,7 @@ public partial class UpdatePopup : UserControl
         StatusText.Text = "در حال دریافت به‌روزرسانی...";
 
         // "4.2" is the same current version that LoginWindow.CheckForUpdateAsync compares with.
-        var upgradeNeeded = IsUpgradeNeeded("4.2", LoginWindow.UpgradeV);
+        var upgradeNeeded = IsUpgradeNeeded("4.2", LoginWindow.UpgradeVersion);
         var link = upgradeNeeded ? LoginWindow.UpgradeLink : LoginWindow.UpdateLink;
         var expectedSha256 = upgradeNeeded ? LoginWindow.UpgradeSha256 : LoginWindow.UpdateSha256;
 

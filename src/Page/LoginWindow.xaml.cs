@@ -1177,13 +1177,13 @@ namespace MelneVia.Page
 
         #region CheckUpdate
 
-        public static string UpdateV
+        public static string UpdateVersion
         {
             get { return _updateVersion; }
             set { _updateVersion = value; }
         }
 
-        public static string UpgradeV
+        public static string UpgradeVersion
         {
             get { return _upgradeVersion; }
             set { _upgradeVersion = value; }
@@ -1246,9 +1246,9 @@ namespace MelneVia.Page
                                         JsonConvert.DeserializeObject<UpdatePopup.UpdateInfo>(jsonString);
 
                                     // Update the relevant properties
-                                    UpdateV = updateInfo.VersionUpdate;
+                                    UpdateVersion = updateInfo.VersionUpdate;
                                     UpdateLink = updateInfo.UrlUpdate;
-                                    UpgradeV = updateInfo.VersionUpgrade;
+                                    UpgradeVersion = updateInfo.VersionUpgrade;
                                     UpgradeLink = updateInfo.UrlUpgrade;
                                     UpdateSha256 = updateInfo.Sha256Update;
                                     UpgradeSha256 = updateInfo.Sha256Upgrade;
